@@ -1,0 +1,20 @@
+/*
+ * Wraps a host callback pointer as a delegate, probes it once and returns a new plugin's pointer,
+ * or zero.
+ */
+using System;
+using System.Runtime.InteropServices;
+
+namespace ArkPiano
+{
+ public static class VstEntry
+ {
+  public static IntPtr Open(IntPtr h)
+  {
+   if(h==IntPtr.Zero)return IntPtr.Zero;
+   var del=(Plugin.Dispatch)Marshal.GetDelegateForFunctionPointer(h,typeof(Plugin.Dispatch));
+   if(del(IntPtr.Zero,1,0,IntPtr.Zero,IntPtr.Zero,0)==IntPtr.Zero)return IntPtr.Zero;
+   return new Plugin(del).Ptr;
+  }
+ }
+}
