@@ -32,10 +32,14 @@ public sealed class VstHost
     public VstHost(string folder, int version = 2400)
     {
         this.version = version;
-        engine = Assembly.LoadFrom(Path.Combine(folder, "ArkPiano.Engine.bin"));
-        callback = Delegate.CreateDelegate(engine.GetType("ArkPiano.Plugin+Dispatch"), this, "Answer");
+        // With the engine missing there is no Plugin.Dispatch; the plugin must then give zero anyway.
+        string path = Path.Combine(folder, "ArkPiano.Engine.bin");
+        engine = File.Exists(path) ? Assembly.LoadFrom(path) : null;
+        callback = Delegate.CreateDelegate(engine != null ? engine.GetType("ArkPiano.Plugin+Dispatch") : typeof(Callback), this, "Answer");
         Effect = Entry(folder, Marshal.GetFunctionPointerForDelegate(callback));
     }
+
+    private delegate IntPtr Callback(IntPtr effect, int opcode, int index, IntPtr value, IntPtr ptr, float opt);
 
     private IntPtr Answer(IntPtr effect, int opcode, int index, IntPtr value, IntPtr ptr, float opt)
     {
