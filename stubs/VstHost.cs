@@ -19,7 +19,7 @@ using System.Windows.Forms;
 
 public sealed class VstHost
 {
-    public const int Rate = 44100, Block = 512;
+    private const int Rate = 44100, Block = 512;
     private readonly Assembly engine;
     private readonly Delegate callback;
     private readonly int version;
