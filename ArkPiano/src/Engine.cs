@@ -13,7 +13,7 @@ namespace ArkPiano
  public sealed class Piano
  {
   public static readonly string[] Names = {"Felt Noturno","Sala de Cauda","Tines de Vidro","Piano de Fita"};
-  private static readonly double T=Math.PI*2;
+  private static readonly double TwoPi=Math.PI*2;
   private static readonly double[,] ratios={
    {1,2,3,4,5,6,7,8},{1,2,3,4,5,6,7,8},{1,2,2.76,4,5.13,6,7,8},{1,2,3,4,5,6,7,8}};
   private static readonly double[,] gain={
@@ -24,7 +24,7 @@ namespace ArkPiano
    internal bool on,release,hold;
    internal int note,p;
    internal double age,level,vel;
-   internal readonly double[] a=new double[8],b=new double[8],ra=new double[8],rb=new double[8],v=new double[8],k=new double[8];
+   internal readonly double[] a=new double[H],b=new double[H],ra=new double[H],rb=new double[H],amp=new double[H],decay=new double[H];
    internal double air,drift;
    internal uint rng;
   }
@@ -85,16 +85,16 @@ namespace ArkPiano
     double inharm=p==2?.000025:(p==1?.0004:.0002);
     // Stretches partial h by sqrt(1+B(h²−1)); with B=0.0004, the eighth partial rises about 1.25%.
     double freq=f0*ratios[p,h]*Math.Sqrt(1+inharm*(harm*harm-1));
-    double angle=T*freq/Rate;
+    double angle=TwoPi*freq/Rate;
     // (a,b) is a unit phasor rotated by this angle each sample, so Sample needs no trig per
     // partial.
     victim.a[h]=0;victim.b[h]=1;victim.ra[h]=Math.Cos(angle);victim.rb[h]=Math.Sin(angle);
     // Partials above 0.44 of the rate start silent; upper partials get louder with velocity.
-    victim.v[h]=freq>Rate*.44?0:gain[p,h]*(h==0?1:(.34+victim.vel*.87));
+    victim.amp[h]=freq>Rate*.44?0:gain[p,h]*(h==0?1:(.34+victim.vel*.87));
     double baseDecay = p==2 ? 1.6 : (p==1 ? 1.95 : (p==0 ? 1.12 : 1.38));
     // Higher partials die faster, and decay time halves every 74 semitones above note 60.
     double decaySeconds=baseDecay/(1+h*(p==2?.31:.52))*Math.Pow(2,(60-n)/74.0);
-    victim.k[h]=Math.Exp(-1/(Rate*decaySeconds));
+    victim.decay[h]=Math.Exp(-1/(Rate*decaySeconds));
    }
   }
 
@@ -109,7 +109,7 @@ namespace ArkPiano
     {
      double c=v.a[h]*v.ra[h]+v.b[h]*v.rb[h];
      v.b[h]=v.b[h]*v.ra[h]-v.a[h]*v.rb[h];v.a[h]=c;
-     sig+=c*v.v[h];v.v[h]*=v.k[h];
+     sig+=c*v.amp[h];v.amp[h]*=v.decay[h];
     }
     // A noise burst over the first 44 ms, smoothed through air and faded by a squared envelope.
     if(v.age<.044)
@@ -122,7 +122,7 @@ namespace ArkPiano
      sig+=v.air*env*env*(p==1?.12:(p==0?.044:.065))*(.33+v.vel);
     }
     // Preset 3 adds cubic saturation and a 2.2 Hz tremolo.
-    if(p==3)sig=(sig-.095*sig*sig*sig)*(.91+.09*Math.Cos(T*2.2*v.age));
+    if(p==3)sig=(sig-.095*sig*sig*sig)*(.91+.09*Math.Cos(TwoPi*2.2*v.age));
     // Linear attack lasting 1/180 s for preset 0 and 1/360 s otherwise.
     double att=Math.Min(1,v.age*(p==0?180:360));
     double s=sig*v.vel*v.level*att*.24;
