@@ -6,7 +6,8 @@
  * then releasing it, normalizes the result and writes it as a mono 16-bit WAV.
  */
 using System;
-using System.Runtime.CompilerServices;
+using System.IO;
+using System.Text;
 
 namespace ArkPiano
 {
@@ -142,35 +143,33 @@ namespace ArkPiano
   public static void Main(string[] args)
   {
    if(args.Length!=1)throw new ArgumentException("Pasta de saida");
-   foreach(string dir in new[]{args[0]})
+   string dir=args[0];
+   Directory.CreateDirectory(dir);
+   for(int p=0;p<Piano.Names.Length;p++)
    {
-    System.IO.Directory.CreateDirectory(dir);
-    for(int p=0;p<Piano.Names.Length;p++)
+    string path=Path.Combine(dir,Piano.Names[p]+" - C4 MIDI60.wav");
+    var piano=new Piano{Preset=p,Gain=1};
+    piano.Event(0x90,60,104);
+    // Four seconds at 44100 Hz, with note-off at 2.5 s.
+    int n=176400; short[] buffer=new short[n]; int peak=0;
+    for(int i=0;i<n;i++)
     {
-     string path=System.IO.Path.Combine(dir,Piano.Names[p]+" - C4 MIDI60.wav");
-     var piano=new ArkPiano.Piano{Preset=p,Gain=1};
-     piano.Event(0x90,60,104);
-     // Four seconds at 44100 Hz, with note-off at 2.5 s.
-     int n=176400; short[] buffer=new short[n]; int peak=0;
-     for(int i=0;i<n;i++)
-     {
-      if(i==110250)piano.Event(0x80,60,0);
-      float l,r;piano.Sample(out l,out r);
-      buffer[i]=(short)(32760f*(l+r)*.5f);
-      peak=Math.Max(peak,Math.Abs((int)buffer[i]));
-     }
-     if(peak<1000)throw new Exception("WAV silencioso");
-     using(var w=new System.IO.BinaryWriter(new System.IO.FileStream(path,System.IO.FileMode.CreateNew)))
-     {
-      w.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));w.Write(36+n*2+68);
-      w.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));w.Write(16);w.Write((short)1);w.Write((short)1);w.Write(44100);w.Write(88200);w.Write((short)2);w.Write((short)16);
-      w.Write(System.Text.Encoding.ASCII.GetBytes("smpl"));w.Write(60);w.Write(0);w.Write(0);w.Write(22676);w.Write(60);for(int z=0;z<11;z++)w.Write(0);
-      w.Write(System.Text.Encoding.ASCII.GetBytes("data"));w.Write(n*2);
-      // Scales the peak to 24575 and fades the last 400 samples to zero.
-      for(int i=0;i<n;i++)w.Write((short)(buffer[i]*(24575.0/peak)*Math.Min(1,(n-1-i)/400.0)));
-     }
-     Console.WriteLine(Piano.Names[p]+" WAV OK");
+     if(i==110250)piano.Event(0x80,60,0);
+     float l,r;piano.Sample(out l,out r);
+     buffer[i]=(short)(32760f*(l+r)*.5f);
+     peak=Math.Max(peak,Math.Abs((int)buffer[i]));
     }
+    if(peak<1000)throw new Exception("WAV silencioso");
+    using(var w=new BinaryWriter(new FileStream(path,FileMode.CreateNew)))
+    {
+     w.Write(Encoding.ASCII.GetBytes("RIFF"));w.Write(36+n*2+68);
+     w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));w.Write(16);w.Write((short)1);w.Write((short)1);w.Write(44100);w.Write(88200);w.Write((short)2);w.Write((short)16);
+     w.Write(Encoding.ASCII.GetBytes("smpl"));w.Write(60);w.Write(0);w.Write(0);w.Write(22676);w.Write(60);for(int z=0;z<11;z++)w.Write(0);
+     w.Write(Encoding.ASCII.GetBytes("data"));w.Write(n*2);
+     // Scales the peak to 24575 and fades the last 400 samples to zero.
+     for(int i=0;i<n;i++)w.Write((short)(buffer[i]*(24575.0/peak)*Math.Min(1,(n-1-i)/400.0)));
+    }
+    Console.WriteLine(Piano.Names[p]+" WAV OK");
    }
   }
  }
