@@ -52,7 +52,7 @@ namespace ArkPiano
                 throw new ArgumentException("Confira a duração e a sequência.");
             // Unicode sharp and flat signs become '#' and 'b' so the regex accepts them, and
             // commas, bars and whitespace all separate chords.
-            string[] items = (text.Replace('♯', '#').Replace('♭', 'b')).Split(new[] { ' ', '\t', '\r', '\n', ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] items = text.Replace('♯', '#').Replace('♭', 'b').Split(new[] { ' ', '\t', '\r', '\n', ',', '|' }, StringSplitOptions.RemoveEmptyEntries);
             if (items.Length < 1 || items.Length > 16)
                 throw new ArgumentException("Digite de 1 a 16 acordes, por exemplo: Am F C G.");
             List<Note> notes = new List<Note>();
@@ -67,24 +67,24 @@ namespace ArkPiano
                 // Adding 12 before the modulo keeps flats non-negative: "Cb" gives (0 - 1 + 12) %
                 // 12 = 11, and "Bb" gives 10.
                 pc = (pc + (m.Groups[2].Value == "#" ? 1 : m.Groups[2].Value == "b" ? -1 : 0) + 12) % 12;
-                string q = m.Groups[3].Value;
+                string quality = m.Groups[3].Value;
                 // An empty or unmatched suffix falls through to a major triad.
-                int[] ints = q == "m" ? new[] { 0, 3, 7 } : q == "m7" ? new[] { 0, 3, 7, 10 } : q == "7" ? new[] { 0, 4, 7, 10 } : q == "maj7" ? new[] { 0, 4, 7, 11 } : q == "sus2" ? new[] { 0, 2, 7 } : q == "sus4" ? new[] { 0, 5, 7 } : q == "dim" ? new[] { 0, 3, 6 } : q == "aug" ? new[] { 0, 4, 8 } : new[] { 0, 4, 7 };
+                int[] intervals = quality == "m" ? new[] { 0, 3, 7 } : quality == "m7" ? new[] { 0, 3, 7, 10 } : quality == "7" ? new[] { 0, 4, 7, 10 } : quality == "maj7" ? new[] { 0, 4, 7, 11 } : quality == "sus2" ? new[] { 0, 2, 7 } : quality == "sus4" ? new[] { 0, 5, 7 } : quality == "dim" ? new[] { 0, 3, 6 } : quality == "aug" ? new[] { 0, 4, 8 } : new[] { 0, 4, 7 };
                 // Block chords sit one octave below middle C (60), so "Am" has its root at 57.
                 // Each chord lasts beats × 480 ticks.
                 int bass = 48 + pc, duration = beats * 480;
                 if (style != 1)
-                    foreach (int iv in ints) notes.Add(new Note(bass + iv, at, duration, style == 0 ? 86 : 68));
+                    foreach (int iv in intervals) notes.Add(new Note(bass + iv, at, duration, style == 0 ? 86 : 68));
                 if (style != 0)
                     for (int s = 0; s < beats * 2; s++)
                     {
                         // Ping-pong index over the chord tones, with period 2n−2. A triad goes
                         // 0,1,2,1,0,… and a seventh chord goes 0,1,2,3,2,1,….
-                        int k = s % (ints.Length * 2 - 2); if (k >= ints.Length) k = ints.Length * 2 - 2 - k;
+                        int k = s % (intervals.Length * 2 - 2); if (k >= intervals.Length) k = intervals.Length * 2 - 2 - k;
                         // Arpeggio eighth notes fall one octave above the block chord, every 240
                         // ticks. Each lasts 216 ticks, leaving a short gap, and even steps are
                         // accented.
-                        notes.Add(new Note(bass + 12 + ints[k], at + s * 240, 216, s % 2 == 0 ? 94 : 76));
+                        notes.Add(new Note(bass + 12 + intervals[k], at + s * 240, 216, s % 2 == 0 ? 94 : 76));
                     }
                 // The next chord starts right after this one, so the chords never overlap.
                 at += duration;
@@ -182,8 +182,8 @@ namespace ArkPiano
         {
             using (Form f = new Form { Text = "Ark Piano · Acordes", ClientSize = new Size(492, 284), FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterParent, BackColor = Color.FromArgb(27, 20, 36), ForeColor = Color.WhiteSmoke, Font = new Font("Segoe UI", 10f) })
             {
-                Label logo = new Label { Text = "Monte uma progressão", Bounds = new Rectangle(17, 12, 452, 34), Font = new Font("Segoe UI", 18f, FontStyle.Bold) };
-                f.Controls.Add(logo);
+                Label title = new Label { Text = "Monte uma progressão", Bounds = new Rectangle(17, 12, 452, 34), Font = new Font("Segoe UI", 18f, FontStyle.Bold) };
+                f.Controls.Add(title);
                 ComboBox examplesBox = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Bounds = new Rectangle(19, 58, 452, 29) };
                 examplesBox.Items.AddRange(examples);
                 f.Controls.Add(examplesBox);
