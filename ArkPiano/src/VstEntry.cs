@@ -9,12 +9,12 @@ namespace ArkPiano
 {
  public static class VstEntry
  {
-  public static IntPtr Open(IntPtr h)
+  public static IntPtr Open(IntPtr host)
   {
-   if(h==IntPtr.Zero)return IntPtr.Zero;
-   var del=(Plugin.Dispatch)Marshal.GetDelegateForFunctionPointer(h,typeof(Plugin.Dispatch));
-   if(del(IntPtr.Zero,1,0,IntPtr.Zero,IntPtr.Zero,0)==IntPtr.Zero)return IntPtr.Zero;
-   return new Plugin(del).Ptr;
+   if(host==IntPtr.Zero)return IntPtr.Zero;
+   var callback=Marshal.GetDelegateForFunctionPointer<Plugin.Dispatch>(host);
+   if(callback(IntPtr.Zero,1,0,IntPtr.Zero,IntPtr.Zero,0)==IntPtr.Zero)return IntPtr.Zero;
+   return new Plugin(callback).Ptr;
   }
  }
 }
