@@ -11,8 +11,8 @@ class Module
     public static IntPtr VstEntry(IntPtr host) {
         try {
             string directoryName = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string arkFilePath = Path.Combine(directoryName, "ArkPiano.Engine.bin");
-            var assembly = Assembly.LoadFrom(arkFilePath);
+            string enginePath = Path.Combine(directoryName, "ArkPiano.Engine.bin");
+            var assembly = Assembly.LoadFrom(enginePath);
             // Passing true makes a missing type throw, which the catch turns into IntPtr.Zero.
             var entryClass = assembly.GetType("ArkPiano.VstEntry", true);
             return (IntPtr)entryClass.GetMethod("Open").Invoke(null, new object[] { host });
