@@ -58,5 +58,5 @@ File.WriteAllLines(Path.Combine(stage,Marker),new[]{Product,release},new UTF8Enc
  /// holding anything else stays. IO and access errors are ignored, so cleanup never replaces the
  /// install result.
  /// </summary>
- static void Clean(string own)
-{if(!Directory.Exists(own))return;try{foreach(var file in Files.Concat(new[]{Marker})){var path=Path.Combine(own,file);if(File.Exists(path))File.Delete(path);}Directory.Delete(own,false);}catch(IOException){}catch(UnauthorizedAccessException){}}}
+ static void Clean(string folder)
+{if(!Directory.Exists(folder))return;try{foreach(var file in Files.Concat(new[]{Marker})){var path=Path.Combine(folder,file);if(File.Exists(path))File.Delete(path);}Directory.Delete(folder,false);}catch(IOException){}catch(UnauthorizedAccessException){}}}
