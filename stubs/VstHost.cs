@@ -197,8 +197,9 @@ public sealed class VstHost
     private static VstHost Load(string folder)
     {
         VstHost host = new VstHost(folder);
-        if (host.Effect == IntPtr.Zero) Console.Error.WriteLine("VSTPluginMain devolveu 0: o plug-in não foi carregado de " + folder + ".");
-        return host.Effect == IntPtr.Zero ? null : host;
+        if (host.Effect != IntPtr.Zero) return host;
+        Console.Error.WriteLine("VSTPluginMain devolveu 0: o plug-in não foi carregado de " + folder + ".");
+        return null;
     }
 
     [STAThread]
